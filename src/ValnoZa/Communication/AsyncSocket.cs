@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using Xamarin.Forms;
+using ValnoZa.General;
 
 namespace ValnoZa.Communication
 {

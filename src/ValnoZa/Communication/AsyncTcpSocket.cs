@@ -241,8 +241,12 @@ namespace ValnoZa.Communication
                 }                               
             }
 
-            // Called after the lock is released. It does nothing once m_socket is null.
-            StartAsyncReceive();
+            // Called after the lock is released, and only after data arrived: a zero-byte read or
+            // a failure has been reported as a remote close, and reading on would repeat it.
+            if (rcvData != null)
+            {
+                StartAsyncReceive();
+            }
         }
         /// <summary>
         /// Runs on the dispatcher thread. With framing, bytes accumulate until whole packets are
