@@ -1,7 +1,6 @@
 using System;
 using Xamarin.Forms;
 using XLabs.Forms.Controls;
-using XLabs.Forms.Mvvm;
 
 namespace MercuryApp
 {
@@ -85,22 +84,22 @@ namespace MercuryApp
         {
             // Each input with no source is saved as filtered when OK is pressed, whatever its
             // earlier setting.
-            if (m_mraDevice.Audio.AudioGetSourceType(1) == MraDevice.AudioControl.MraAudioSourceType.None)
+            if (m_mraDevice.Audio.AudioGetSourceType(1) == MraDevice.AudioControl.MraAudioSourceType.MraConfigSourceTypeError)
             {
                 switchAudioInput1.IsToggled = false;
                 switchAudioInput1.IsEnabled = false;
             }
-            if (m_mraDevice.Audio.AudioGetSourceType(2) == MraDevice.AudioControl.MraAudioSourceType.None)
+            if (m_mraDevice.Audio.AudioGetSourceType(2) == MraDevice.AudioControl.MraAudioSourceType.MraConfigSourceTypeError)
             {
                 switchAudioInput2.IsToggled = false;
                 switchAudioInput2.IsEnabled = false;
             }
-            if (m_mraDevice.Audio.AudioGetSourceType(3) == MraDevice.AudioControl.MraAudioSourceType.None)
+            if (m_mraDevice.Audio.AudioGetSourceType(3) == MraDevice.AudioControl.MraAudioSourceType.MraConfigSourceTypeError)
             {
                 switchAudioInput3.IsToggled = false;
                 switchAudioInput3.IsEnabled = false;
             }
-            if (m_mraDevice.Audio.AudioGetSourceType(4) == MraDevice.AudioControl.MraAudioSourceType.None)
+            if (m_mraDevice.Audio.AudioGetSourceType(4) == MraDevice.AudioControl.MraAudioSourceType.MraConfigSourceTypeError)
             {
                 switchAudioInput4.IsToggled = false;
                 switchAudioInput4.IsEnabled = false;

@@ -520,7 +520,7 @@ namespace MercuryApp
         {
             MraDevice.AudioControl.MraAudioSourceType mraSourceType = this.m_mraDevice.Audio.AudioGetSourceType(audioInputChannel);
             // Channels whose type is None get no icon.
-            if (mraSourceType != MraDevice.AudioControl.MraAudioSourceType.MraConfigSourceTypeNone)
+            if (mraSourceType != MraDevice.AudioControl.MraAudioSourceType.MraConfigSourceTypeError)
             {
                 // This is a value type, so each lambda captures its own copy and each icon reports
                 // its own room and channel when tapped.

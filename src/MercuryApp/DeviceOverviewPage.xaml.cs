@@ -281,8 +281,8 @@ namespace MercuryApp
             String lightingDescription = "(No Lighting)";
             if (mraDevice.MraConfigHasLighting)
             {
-                // Counts are read when the row is built, so they go stale until the list is
-                // rebuilt.
+                // Counts are read when the row is built; each zone and circuit reply flags the
+                // list for a rebuild, so the row follows what the device reports.
                 var numZones = mraDevice.Lighting.LightingZones.GetNumLightingZones();
                 var numCircuits = mraDevice.Lighting.LightingZones.GetNumCircuits();
                 // Gives text such as "(1 Lighting Zone, 5 Circuits)" for the demo device.

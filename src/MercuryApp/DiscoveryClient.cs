@@ -59,6 +59,13 @@ namespace MercuryApp
             try
             {
                 IPEndPoint remoteEndpoint = new IPEndPoint(IPAddress.Broadcast, DiscoveryServicePort);
+                // MERCURY_DISCOVERY_ENDPOINT ("address:port") sends DISCO there instead, e.g. to a
+                // device on this machine; the local bind stays as it is.
+                string discoveryEndpoint = Environment.GetEnvironmentVariable("MERCURY_DISCOVERY_ENDPOINT");
+                if (!string.IsNullOrEmpty(discoveryEndpoint))
+                {
+                    remoteEndpoint = IPEndPoint.Parse(discoveryEndpoint);
+                }
                 m_udpState.udpClient.Send(data, data.Length, remoteEndpoint);
             }
             catch (SocketException)

@@ -1,8 +1,3 @@
-using MercuryApp.Controls;
-using MercuryApp.Helpers;
-using MercuryApp.Static;
-using MercuryMRAClasses;
-using MercuryMRAClasses.LightingClasses;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1704,6 +1704,8 @@ namespace MercuryApp
 
                     // The name read above is passed to SetLightingZone as the zone name.
                     LightingZones.SetLightingZone(m_mraDevice, areaName, uniqueId, area, zoneNumber);
+
+                    DiscoveryClient.GetInstance().SetDiscoveredDevicesHaveChanged();
                 }
             }
 
@@ -1755,6 +1757,8 @@ namespace MercuryApp
                     if (lightingZone != null)
                     {
                         lightingZone.SetLightingCircuit(channelName, uniqueId, area, zoneNumber, channelNumber, 0);
+
+                        DiscoveryClient.GetInstance().SetDiscoveredDevicesHaveChanged();
                     }
                 }
                 

@@ -6,10 +6,11 @@ using Android.App;
 using MR.Gestures.Android;
 using Xamarin.Forms.Platform.Android;
 using Android.OS;
-using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 
+[assembly: ExportRenderer(typeof(NavigationPage), typeof(MercuryApp.Droid.CustomNavigationRenderer))]
+[assembly: ExportRenderer(typeof(Picker), typeof(MercuryApp.Droid.CustomPickerRenderer))]
 
 namespace MercuryApp.Droid
 {

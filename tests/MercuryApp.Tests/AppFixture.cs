@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.Json;
+using System.Threading;
+using Android.App;
+using MercuryApp.Droid;
+using MraDeviceStandIn;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using Xunit;
+
+namespace MercuryApp.Tests
+{
+    /// <summary>
+    /// Starts the device stand-in that discovery finds, then launches MainActivity once for the
+    /// whole run (DiscoveryClient and Application.Current are process-wide).
+    /// </summary>
+    public class AppFixture
+    {
+        public static MraController Device;
+        public static readonly List<string> Alerts = new List<string>();
+
+        public AppFixture()
+        {
+            Environment.SetEnvironmentVariable("MERCURY_DISCOVERY_ENDPOINT", "127.0.0.1:30304");
+            Device = StartDevice("127.0.0.1", state => { });
+            AndroidHost.Launch<MainActivity>();
+            Ui.Run(() => MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, alert) =>
+            {
+                lock (Alerts)
+                {
+                    Alerts.Add(alert.Title);
+                }
+            }));
+        }
+
+        /// <summary>
+        /// Starts a device stand-in on the address, from the shipped state file as changed.
+        /// </summary>
+        public static MraController StartDevice(string address, Action<DeviceState> change)
+        {
+            DeviceState state = JsonSerializer.Deserialize<DeviceState>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "state.json")));
+            change(state);
+            string stateFile = Path.GetTempFileName();
+            File.WriteAllText(stateFile, JsonSerializer.Serialize(state));
+            MraController device = new MraController(IPAddress.Parse(address), 30304, stateFile);
+            device.Start();
+            return device;
+        }
+    }
+
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppFixture>
+    {
+    }
+
+    /// <summary>
+    /// Reads and drives the app's views on its main thread.
+    /// </summary>
+    public static class Ui
+    {
+        public static App.HomePage Home => (App.HomePage)Xamarin.Forms.Application.Current.MainPage;
+
+        public static NavigationPage Navigation => (NavigationPage)Home.Detail;
+
+        public static Page Current => Navigation.CurrentPage;
+
+        public static void Run(Action action)
+        {
+            AndroidHost.Invoke(action);
+        }
+
+        public static T Run<T>(Func<T> function)
+        {
+            T result = default(T);
+            AndroidHost.Invoke(() => result = function());
+            return result;
+        }
+
+        /// <summary>
+        /// Runs the check on the main thread until it holds or ten seconds pass.
+        /// </summary>
+        public static void WaitFor(Func<bool> check, string what)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (!Run(check) && DateTime.Now < end)
+            {
+                Thread.Sleep(50);
+            }
+            Assert.True(Run(check), what);
+        }
+
+        public static IEnumerable<Element> Descendants(Element element)
+        {
+            foreach (Element child in ((IElementController)element).LogicalChildren)
+            {
+                yield return child;
+                foreach (Element descendant in Descendants(child))
+                {
+                    yield return descendant;
+                }
+            }
+        }
+
+        public static T Find<T>(Element root, Func<T, bool> match) where T : Element
+        {
+            return Descendants(root).OfType<T>().FirstOrDefault(match);
+        }
+
+        public static string[] Texts(Element root)
+        {
+            return Descendants(root).OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text).ToArray();
+        }
+
+        public static void Tap(View view)
+        {
+            foreach (TapGestureRecognizer recognizer in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+            {
+                recognizer.SendTapped(view);
+            }
+        }
+
+        public static void Click(Element root, string text)
+        {
+            Find<Button>(root, b => b.Text == text).SendClicked();
+        }
+
+        public static void GoHome()
+        {
+            Run(() => Navigation.PopToRootAsync());
+            WaitFor(() => Current is DeviceOverviewPage, "the home page shows");
+        }
+
+        /// <summary>
+        /// The home page's row for the device of that name, or null.
+        /// </summary>
+        public static Frame DeviceRow(string name)
+        {
+            return Find<Frame>(Navigation.RootPage, f => Texts(f).Contains(name));
+        }
+    }
+}
