@@ -221,17 +221,13 @@ namespace MercuryApp
 
         private static string ConvertZeroPaddedByteArrayToString(byte[] byteArray)
         {
-            string result = string.Empty;
-            for (int i = 0; i < byteArray.Length; i++)
-            {
-                if (byteArray[i] == 0)
-                    break;
-                // Each byte maps to the char of the same code, so multi-byte UTF-8 text is not
-                // decoded here, even though ConvertStringToZeroPaddedByteArray encodes with UTF-8.
-                result += Convert.ToChar(byteArray[i]).ToString();
-            }
+            // The bytes before the first zero are decoded as UTF-8, the encoding that
+            // ConvertStringToZeroPaddedByteArray writes.
+            int length = Array.IndexOf(byteArray, (byte)0);
+            if (length < 0)
+                length = byteArray.Length;
 
-            return result;
+            return System.Text.Encoding.UTF8.GetString(byteArray, 0, length);
         }
 
         // OutgoingMessageQueue 

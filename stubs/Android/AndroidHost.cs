@@ -156,7 +156,11 @@ namespace Android.App
             if (element is VisualElement visualElement)
             {
                 var renderer = Registrar.Registered.GetHandlerForObject<Xamarin.Forms.Platform.Android.IVisualElementRenderer>(visualElement);
-                renderer?.SetElement(visualElement);
+                if (renderer != null)
+                {
+                    Xamarin.Forms.Platform.Android.Platform.SetRenderer(visualElement, renderer);
+                    renderer.SetElement(visualElement);
+                }
             }
             foreach (Element child in ((IElementController)element).LogicalChildren.ToList())
             {

@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms.Internals;
@@ -108,6 +109,25 @@ namespace Xamarin.Forms.Platform.Android
         public static global::Android.Graphics.Color ToAndroid(this Color color)
         {
             return new global::Android.Graphics.Color((int)(color.R * 255), (int)(color.G * 255), (int)(color.B * 255), (int)(color.A * 255));
+        }
+    }
+
+    public static class Platform
+    {
+        private static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> m_renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
+
+        /// <summary>
+        /// The renderer the host gave the element, or null.
+        /// </summary>
+        public static IVisualElementRenderer GetRenderer(VisualElement element)
+        {
+            IVisualElementRenderer renderer;
+            return m_renderers.TryGetValue(element, out renderer) ? renderer : null;
+        }
+
+        internal static void SetRenderer(VisualElement element, IVisualElementRenderer renderer)
+        {
+            m_renderers.AddOrUpdate(element, renderer);
         }
     }
 

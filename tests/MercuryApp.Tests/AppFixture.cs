@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Android.App;
@@ -132,6 +134,43 @@ namespace MercuryApp.Tests
         {
             Run(() => Navigation.PopToRootAsync());
             WaitFor(() => Current is DeviceOverviewPage, "the home page shows");
+        }
+
+        public static ListView Menu => Find<ListView>(Home.Master, l => true);
+
+        /// <summary>
+        /// Taps the menu's row as the platform does: the row is selected, then tapped.
+        /// </summary>
+        public static void ChooseMenuItem(int index)
+        {
+            Menu.NotifyRowTapped(index, null);
+        }
+
+        /// <summary>
+        /// Sends the reply a device gives to discovery, from that address to the app's port.
+        /// </summary>
+        public static void SendDiscoveryReply(string fromAddress, string mac)
+        {
+            using (UdpClient udpClient = new UdpClient(new IPEndPoint(IPAddress.Parse(fromAddress), 0)))
+            {
+                byte[] reply = Encoding.ASCII.GetBytes("MERCURY 2 " + mac);
+                udpClient.Send(reply, reply.Length, new IPEndPoint(IPAddress.Loopback, 30303));
+            }
+        }
+
+        /// <summary>
+        /// Opens Add Device from the home page, enters the address and presses Add.
+        /// </summary>
+        public static void AddDeviceByAddress(string address)
+        {
+            GoHome();
+            Run(() => Click(Navigation.RootPage, "Add Device"));
+            WaitFor(() => Current is ManualAddDevicePage, "Add Device opens its page");
+            Run(() =>
+            {
+                Find<Entry>(Current, e => true).Text = address;
+                Click(Current, "Add");
+            });
         }
 
         /// <summary>
