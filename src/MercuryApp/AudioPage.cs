@@ -468,7 +468,8 @@ namespace MercuryApp
                         if (oldAudioInputChannel > 0)
                         {
                             // Room and channel are both 1-based, so both are shifted to index the
-                            // array. The entry may be null, so it is checked before use.
+                            // array. AddSourceIcon stores each icon it adds; an input that is not
+                            // used or is filtered has none, so the entry is checked before use.
                             Image oldIcon = this.m_sourceIcons[room-1, oldAudioInputChannel-1];
                             if (oldIcon != null)
                             {
@@ -545,6 +546,7 @@ namespace MercuryApp
                                 SourceSelectIconTapHandler,
                                 arg,
                                 out roomSourceIcon);
+                            this.m_sourceIcons[roomInfo.RoomNumber - 1, audioInputChannel - 1] = roomSourceIcon;
                             stackLayout.Children.Add(roomSourceIcon);
                         });
                 }
@@ -561,6 +563,7 @@ namespace MercuryApp
                                 SourceSelectIconTapHandler,
                                 arg,
                                 out roomSourceIcon);
+                            this.m_sourceIcons[roomInfo.RoomNumber - 1, audioInputChannel - 1] = roomSourceIcon;
                             stackLayout.Children.Add(roomSourceIcon);
                         });
                 }

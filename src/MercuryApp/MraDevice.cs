@@ -736,11 +736,13 @@ namespace MercuryApp
 
                     if (volume < (int)info.Volume - 1 || volume > (int)info.Volume + 1)
                     {
-                        info.Volume = volume;
-                        m_mraDevice.Audio.SetRoomInfo(room, info);
-                        // Allow volume to remain on but do not send message to MRA if room is muted or if power is down
+                        // A move while the room is muted or powered down is neither stored nor sent,
+                        // so the slider that MuteVolumePowerControl re-sends on unmute or power-up
+                        // passes the check above and reaches the MRA
                         if (!info.RoomOutputMuted && !info.RoomOutputPoweredDown)
                         {
+                            info.Volume = volume;
+                            m_mraDevice.Audio.SetRoomInfo(room, info);
                             ushort data = room;
                             byte[] payload = new byte[1];
                             payload[0] = volume;
@@ -1195,6 +1197,14 @@ namespace MercuryApp
                     else if (str.StartsWith("$POS:", StringComparison.Ordinal))
                     {
                         string posMs = str.Substring(5);
+                        try
+                        {
+                            // A position that is not a number is ignored, as for the length.
+                            int trackPosMs = Int32.Parse(posMs);
+                            m_dock.SetTrackCurrentPosMs(trackPosMs);
+                        }
+                        catch
+                        { }
                     }
                 }
             }

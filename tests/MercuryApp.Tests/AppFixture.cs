@@ -174,6 +174,36 @@ namespace MercuryApp.Tests
         }
 
         /// <summary>
+        /// Starts a device stand-in named "Device n" on 127.0.0.n, has the app discover it, and
+        /// waits until its lighting configuration, the last of its replies, is listed.
+        /// </summary>
+        public static MraController DiscoverDevice(int n, Action<DeviceState> change)
+        {
+            MraController device = AppFixture.StartDevice("127.0.0." + n, state =>
+            {
+                state.SystemName = "Device " + n;
+                state.Mac = "00-00-00-00-01-" + n.ToString("X2");
+                change(state);
+            });
+            GoHome();
+            SendDiscoveryReply("127.0.0." + n, device.State.Mac);
+            string lighting = ValnoZa.General.Utility.PluraliseNumString("(" + device.State.Zones.Count + " Lighting Zone{0}, ", device.State.Zones.Count)
+                + ValnoZa.General.Utility.PluraliseNumString(device.State.Circuits.Count + " Circuit{0})", device.State.Circuits.Count);
+            WaitFor(() => DeviceRow(device.State.SystemName) != null && Texts(DeviceRow(device.State.SystemName)).Contains(lighting), "the device is listed");
+            return device;
+        }
+
+        /// <summary>
+        /// Taps the device row's icon (0: audio, 1: lighting) and waits for the page.
+        /// </summary>
+        public static void OpenDevicePage<TPage>(MraController device, int icon)
+        {
+            GoHome();
+            Run(() => Tap(Descendants(DeviceRow(device.State.SystemName)).OfType<Image>().ElementAt(icon)));
+            WaitFor(() => Current is TPage, "the row's icon opens its page");
+        }
+
+        /// <summary>
         /// The home page's row for the device of that name, or null.
         /// </summary>
         public static Frame DeviceRow(string name)
