@@ -263,15 +263,15 @@ namespace MercuryApp
 								SetBulbImage(channel, "lightbulb_dimmed_orange");
 								break;
 						}
-
-						// Integer scaling from the device range 0..99 to a percentage. For
-						// example, 99 gives 100%, 50 gives 50% (5000 / 99 = 50.5, truncated) and 1
-						// gives 1%. The label is only rewritten when the icon state changes, so a
-						// move between two dimmed levels keeps the earlier percentage.
-						var percent = dimLevel * 100 / 99;
-						string labelText = percent + "%";
-						SetBulbLabel(channel, labelText);
 					}
+
+					// Integer scaling from the device range 0..99 to a percentage. For
+					// example, 99 gives 100%, 50 gives 50% (5000 / 99 = 50.5, truncated) and 1
+					// gives 1%. The label is rewritten on every update, so it follows a move
+					// between two dimmed levels, which leaves the icon as it is.
+					var percent = dimLevel * 100 / 99;
+					string labelText = percent + "%";
+					SetBulbLabel(channel, labelText);
 				}
 			}
 		}

@@ -15,7 +15,7 @@ namespace MercuryApp
         /// </summary>
         private MraDevice m_mraDevice;
         private CircuitInfo[] m_circuitInfo;
-        private const int MaxCircuitsPerZone = 10;
+        private const int MaxCircuitsPerZone = MraDevice.LightingControl.LightingZone.MaxCircuitsPerZone;
         private byte m_zone;
         private byte m_scene;
         
@@ -25,9 +25,7 @@ namespace MercuryApp
             m_zone = zone;
             m_scene = scene;
             
-            // Fixed at ten slots, indexed by circuit number minus one; a zone reporting more than
-            // MaxCircuitsPerZone circuits would index past the end in every per-circuit loop
-            // below.
+            // One slot for each circuit a zone may hold, indexed by circuit number minus one.
             m_circuitInfo = new CircuitInfo[MaxCircuitsPerZone];
             for( int i = 0 ; i < MaxCircuitsPerZone ; i++ )
             {

@@ -148,12 +148,14 @@ namespace MercuryApp.Tests
         [Fact]
         public void ToneSlidersReachTheDeviceForTheRoom()
         {
-            MraController device = Ui.DiscoverDevice(15, state => { });
+            MraController device = Ui.DiscoverDevice(15, state => state.Channels[2].Bass = 200);
             AudioPage page = OpenAudioPage(device);
             Ui.Run(() => Ui.Tap(RoomImage(page, 3, 1)));
             Ui.Run(() =>
             {
                 Slider[] sliders = Ui.Descendants(Ui.Find<AudioToneControlView>(page, v => true)).OfType<Slider>().ToArray();
+                // The channel state's attenuation and tone codes (a negative one for bass) read back.
+                Assert.Equal(new double[] { 130, 100, 200, 127, 128 }, sliders.Select(s => s.Value));
                 for (int i = 0; i < sliders.Length; i++)
                 {
                     sliders[i].Value = 10 + 20 * i;
