@@ -14,6 +14,17 @@ namespace MercuryApp.Tests
             return Ui.Run(() => (AudioPage)Ui.Current);
         }
 
+        /// <summary>
+        /// Opens the page of the source that the room plays, by tapping its selected icon.
+        /// </summary>
+        private static TPage OpenSourcePage<TPage>(MraController device, int room) where TPage : Page
+        {
+            AudioPage page = OpenAudioPage(device);
+            Ui.WaitFor(() => SourceIcons(page, room).Length == 4, "the room shows its sources");
+            Ui.Run(() => Ui.Tap((View)page.FindByName<StackLayout>("Room" + room + "SourcesStackLayout").Children[room - 1]));
+            return Ui.Run(() => (TPage)Ui.Current);
+        }
+
         private static Frame RoomFrame(AudioPage page, int room)
         {
             return page.FindByName<Frame>("Room" + room + "Frame");
@@ -188,10 +199,7 @@ namespace MercuryApp.Tests
         public void RadioPageSwitchesModesStationsAndPresets()
         {
             MraController device = Ui.DiscoverDevice(17, state => { });
-            AudioPage page = OpenAudioPage(device);
-            Ui.WaitFor(() => SourceIcons(page, 1).Length == 4, "the room shows its sources");
-            Ui.Run(() => Ui.Tap((View)page.FindByName<StackLayout>("Room1SourcesStackLayout").Children[0]));
-            AudioRadioPage radio = Ui.Run(() => (AudioRadioPage)Ui.Current);
+            AudioRadioPage radio = OpenSourcePage<AudioRadioPage>(device, 1);
             System.Func<string, string> text = name => radio.FindByName<Label>(name).Text;
             Ui.WaitFor(() => text("DabId") == "Radio One" && text("DabDls") == "The morning show", "the DAB station shows");
 
@@ -232,10 +240,7 @@ namespace MercuryApp.Tests
                 state.Channels[1].Input = 1;
                 state.DockPositionMs = 65000;
             });
-            AudioPage page = OpenAudioPage(device);
-            Ui.WaitFor(() => SourceIcons(page, 2).Length == 4, "the room shows its sources");
-            Ui.Run(() => Ui.Tap((View)page.FindByName<StackLayout>("Room2SourcesStackLayout").Children[1]));
-            AudioDockPage dock = Ui.Run(() => (AudioDockPage)Ui.Current);
+            AudioDockPage dock = OpenSourcePage<AudioDockPage>(device, 2);
             System.Func<string, string> text = name => dock.FindByName<Label>(name).Text;
             Ui.WaitFor(() => text("DockArtist") == "The Examples" && text("DockAlbum") == "First Light" && text("DockTrackTitle") == "Opening", "the track shows");
             Ui.WaitFor(() => text("DockTrackPos").StartsWith("01:") && text("DockTrackRemain").StartsWith("01:5"), "the times follow the reported position");
@@ -255,10 +260,8 @@ namespace MercuryApp.Tests
         public void SkyRemoteSendsTheCodeOfTheTappedButton()
         {
             MraController device = Ui.DiscoverDevice(19, state => { });
-            AudioPage page = OpenAudioPage(device);
-            Ui.WaitFor(() => SourceIcons(page, 3).Length == 4, "the room shows its sources");
-            Ui.Run(() => Ui.Tap((View)page.FindByName<StackLayout>("Room3SourcesStackLayout").Children[2]));
-            MR.Gestures.Image remote = Ui.Run(() => Ui.Find<MR.Gestures.Image>(Ui.Current, i => true));
+            AudioSkyRemotePage sky = OpenSourcePage<AudioSkyRemotePage>(device, 3);
+            MR.Gestures.Image remote = Ui.Run(() => Ui.Find<MR.Gestures.Image>(sky, i => true));
             Rectangle view = new Rectangle(0, 0, 400, 600);
             Ui.Run(() =>
             {
