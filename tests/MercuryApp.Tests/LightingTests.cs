@@ -110,7 +110,14 @@ namespace MercuryApp.Tests
         [Fact]
         public void AddCircuitAddsTheZonesNextCircuitAndRejectsAnUnknownZone()
         {
-            MraController device = Ui.DiscoverDevice(22, state => { });
+            MraController device = Ui.DiscoverDevice(22, state =>
+            {
+                state.Zones.Add(new ZoneConfig { Name = "Cellar", Id = 300, Zone = 3, Area = 1 });
+                for (int n = 1; n <= 16; n++)
+                {
+                    state.Circuits.Add(new CircuitConfig { Name = "Cellar " + n, Id = (uint)(300 + n), Circuit = n, Zone = 3, Area = 1 });
+                }
+            });
             LightingZoneListPage page = OpenZoneList(device);
             Ui.Run(() => Ui.Click(page, "Add Circuit"));
             Ui.WaitFor(() => Ui.Current is LightingManualAddCircuitPage, "Add Circuit opens its page");
@@ -118,12 +125,14 @@ namespace MercuryApp.Tests
             int alerts = AppFixture.Alerts.Count;
             Enter("Add", "9", "");
             ExpectAlert("Invalid Zone ID", alerts);
-            Assert.Equal(3, device.State.Circuits.Count);
+            Enter("Add", "3", "");
+            ExpectAlert("Zone Full", alerts + 1);
+            Assert.Equal(19, device.State.Circuits.Count);
 
             Enter("Add", "2", "");
             Ui.WaitFor(() => Ui.Current == page, "the page returns to the list");
             Ui.WaitFor(() => device.State.Circuits.Any(c => c.Zone == 2 && c.Circuit == 2 && c.Name == "Circuit 2"), "the circuit is saved");
-            Ui.WaitFor(() => HasZones(page, "Hall: 2 Circuits", "Patio: 2 Circuits"), "the list shows the new count");
+            Ui.WaitFor(() => HasZones(page, "Hall: 2 Circuits", "Patio: 2 Circuits", "Cellar: 16 Circuits"), "the list shows the new count");
         }
 
         private static void Discover(LightingZoneListPage page)
