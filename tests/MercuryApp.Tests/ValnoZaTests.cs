@@ -57,6 +57,18 @@ namespace MercuryApp.Tests
         }
 
         [Fact]
+        public void MessageDispatcherDropsAQueuedObjectThatIsNotACallAndRunsTheNext()
+        {
+            MessageDispatcher dispatcher = new MessageDispatcher("test");
+            ManualResetEventSlim done = new ManualResetEventSlim();
+            dispatcher.Start();
+            dispatcher.QueueMessage("not a call");
+            dispatcher.QueueDeferredFunctionCall((p1, p2) => done.Set());
+            Assert.True(done.Wait(5000));
+            dispatcher.Stop();
+        }
+
+        [Fact]
         public void ImageMapHasInclusiveEdgesAndTheFirstRegionWins()
         {
             ImageMap map = new ImageMap();
@@ -165,7 +177,12 @@ namespace MercuryApp.Tests
             {
                 WaitFor(() => connection.Connects == 2);
             }
+
+            // Disposed while the reconnect after the second close is pending: none is made.
+            WaitFor(() => connection.RemoteCloses == 2);
             connection.Dispose();
+            Thread.Sleep(1500);
+            Assert.False(listener.Pending());
             listener.Stop();
         }
 

@@ -95,13 +95,15 @@ namespace ValnoZa.Communication
                         m_socket.Close();
                     }
 
-                    // If Shutdown or Close throws, the exception is logged and m_socket keeps its
-                    // value.
                     m_socket = null;
                 }
                 catch (Exception e)
                 {
                     General.Logger.GetInstance().Error("Exception: AsyncSocket.Close(): " + e.ToString(), new object[0]);
+                    // Shutdown throws on a connection that was already dropped; the socket is
+                    // closed and released all the same.
+                    m_socket.Close();
+                    m_socket = null;
                 }
             }
         }

@@ -57,6 +57,10 @@ namespace ValnoZa.Communication
                     catch(Exception ex)
                     {
                         Logger.GetInstance().Error("Exception: AsyncTcpClientSocket.StartAsyncConnect():" + ex.ToString());
+                        // A connect that fails to start is reported as a failed connect, so a later
+                        // attempt is not ignored and the owner can retry.
+                        m_connectionInProgress = false;
+                        QueueDeferredFunctionCall(AsyncTcpClientSocket_MessageDispatcherCallback_HandleOutgoingConnectCompletion, false);
                     }
                 }
             }

@@ -137,14 +137,15 @@ namespace ValnoZa.Communication
                             Buffer.BlockCopy(tpktHeader, 0, data, 0, TpktHeader.TpktHeaderSize);
                             Buffer.BlockCopy(orgData, 0, data, TpktHeader.TpktHeaderSize, orgData.Length);
                         }
-                        // Completion is reported through SendCallback. Failures are logged and not
-                        // rethrown.
+                        // Completion is reported through SendCallback. A send that fails to start is
+                        // logged and rethrown, so the caller knows no completion will come.
                         m_socket.BeginSend(data, 0, data.Length, SocketFlags.None, new AsyncCallback(SendCallback), this);                 
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.GetInstance().Error("Exception: AsyncTcpSocket.StartAsyncSend(): " + ex.ToString());
+                    throw;
                 }
             }
         }

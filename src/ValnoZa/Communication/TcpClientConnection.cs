@@ -102,6 +102,10 @@ namespace ValnoZa.Communication
       // dispatcher are released.
       Close();
 
+      // A reconnect pending from a remote close or ReConnect is stopped too; one that still fires
+      // finds the dispatcher gone and builds no socket.
+      StopRetryConnectTimer();
+
       if(m_clientSocket != null)
       {
         m_clientSocket.Dispose();
@@ -145,10 +149,11 @@ namespace ValnoZa.Communication
     //*************************************************************************
     public void Send(byte[] data)
     {
-      if(m_clientSocket == null)
+      if(m_clientSocket == null && m_messageDispatcher != null)
       {
-        // The socket is null after ReConnect or Dispose. This begins a new connect, and the
-        // message below waits in the queue until it completes.
+        // The socket is null after ReConnect or Dispose. After ReConnect this begins a new
+        // connect, and the message below waits in the queue until it completes; after Dispose
+        // nothing is connected.
         StartConnecting(); // try to reconnect
       }
 
@@ -191,13 +196,17 @@ namespace ValnoZa.Communication
     //*************************************************************************
     public void ReConnect()
     {
-      if(m_clientSocket != null)
+      // Locked like the sends on the dispatcher thread, so none of them uses the socket as it goes.
+      lock(m_lockObject)
       {
-        // Close comes before Dispose, and the field is cleared so StartConnecting builds a fresh
-        // socket when the retry timer fires.
-        m_clientSocket.Close();
-        m_clientSocket.Dispose();
-        m_clientSocket = null;
+        if(m_clientSocket != null)
+        {
+          // Close comes before Dispose, and the field is cleared so StartConnecting builds a fresh
+          // socket when the retry timer fires.
+          m_clientSocket.Close();
+          m_clientSocket.Dispose();
+          m_clientSocket = null;
+        }
       }
 
       StartRetryConnectTimer(); // retry in one second
@@ -270,18 +279,21 @@ namespace ValnoZa.Communication
         {
           try
           {
-            // The message leaves the queue before the send starts, so it is not sent again on the
-            // next completion.
-            byte[] dataToSend = m_outboundData.Dequeue();
+            // The message leaves the queue once the send has started, so it is not sent again on
+            // the next completion, and a send that fails to start keeps it for the next attempt.
+            byte[] dataToSend = m_outboundData.Peek();
 
             // don't set true until we start transmitting just in case an error occurred.
             m_sendInProgress = true;
 
             m_clientSocket.StartAsyncSend(dataToSend); // start the next send
+            m_outboundData.Dequeue();
           }
           catch(Exception e)
           {
             Logger.GetInstance().Error("Exception: TcpClientConnection.SendSomeOutboundData(): " + e.ToString());
+            // No send is running, so the next completion or connect can send again.
+            m_sendInProgress = false;
           }
 
           // Restarted on every send attempt that passed the checks above. In this class nothing
@@ -386,7 +398,10 @@ namespace ValnoZa.Communication
       // System.Timers.Timer repeats by default. Stopping it first means one expiry gives one
       // connect attempt.
       StopRetryConnectTimer();
-      StartConnecting(); // try to reconnect
+      if(m_messageDispatcher != null)
+      {
+        StartConnecting(); // try to reconnect
+      }
     }
     
 

@@ -34,6 +34,8 @@ namespace ValnoZa.General
 
         public void Start()
         {
+            // Set before the thread starts, so a Stop that comes before the thread runs is kept.
+            m_runThread = true;
             m_thread = new Thread(DispatcherThreadLoop);
             m_thread.Name = m_name;
             // Background, so the thread does not keep the process alive.
@@ -43,8 +45,8 @@ namespace ValnoZa.General
 
         public void Stop()
         {
-            // Set wakes a loop blocked in WaitOne so it sees the cleared flag. A callback already
-            // running finishes first.
+            // Set wakes a loop blocked in WaitOne so it sees the cleared flag, or that it is no longer
+            // the dispatcher's thread after a new Start. A callback already running finishes first.
             m_runThread = false;
             m_messageQueuedEvent.Set();
             m_thread = null;
@@ -75,10 +77,9 @@ namespace ValnoZa.General
         {
             if (messageParam != null)
             {
-                // Only DeferredFunctionCall objects may be queued, because any other type fails
-                // this cast.
-                DeferredFunctionCall deferredFunctionCall = (DeferredFunctionCall)messageParam;
-                if (deferredFunctionCall.CallBack != null)
+                // Only DeferredFunctionCall objects are run; any other queued object is dropped.
+                DeferredFunctionCall deferredFunctionCall = messageParam as DeferredFunctionCall;
+                if (deferredFunctionCall != null && deferredFunctionCall.CallBack != null)
                 {
                     deferredFunctionCall.CallBack(deferredFunctionCall.Param1, deferredFunctionCall.Param2);
                 }
@@ -87,8 +88,8 @@ namespace ValnoZa.General
 
         private void DispatcherThreadLoop()
         {
-            m_runThread = true;
-            while (m_runThread)
+            // A thread left over from before a Stop and a new Start ends, so only one runs callbacks.
+            while (m_runThread && m_thread == Thread.CurrentThread)
             {
                 Boolean mqEmpty = true;
                 lock (m_messageQueue)
