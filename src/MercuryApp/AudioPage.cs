@@ -122,7 +122,11 @@ namespace MercuryApp
 
         ~AudioPage()
         {
-            m_instance = null;
+            // Only this page's own reference is cleared, not that of a newer page.
+            if (m_instance == this)
+            {
+                m_instance = null;
+            }
         }
 
         private void InitialseRoomGuiInfo()

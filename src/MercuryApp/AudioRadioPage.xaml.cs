@@ -19,9 +19,10 @@ namespace MercuryApp
 		System.Threading.Timer m_flashTimer;
 		/// <summary>
 		/// Colour the button had before the flash, restored when the timer fires; one shared value,
-		/// so a second long press before 300 ms have passed records lime as the colour to restore.
+		/// so a second long press before 300 ms have passed first ends the flash showing.
 		/// </summary>
 		Color m_buttonBackgroundColour;
+		Button m_flashButton;
         
 		public static AudioRadioPage GetInstance()
 		{
@@ -112,13 +113,18 @@ namespace MercuryApp
 			{
 				Device.BeginInvokeOnMainThread(() =>
 				{
-					highlightedButton.BackgroundColor = m_buttonBackgroundColour;
+					// On the main thread, like FlashButton: a flash that a later press has already
+					// ended leaves the newer one and its timer alone.
+					if (highlightedButton == m_flashButton && m_flashTimer != null)
+					{
+						highlightedButton.BackgroundColor = m_buttonBackgroundColour;
+
+						// One-shot timer, disposed here so a later long press can create a fresh one.
+						m_flashTimer.Dispose();
+						m_flashTimer = null;
+					}
 				});
 			}
-
-			// One-shot timer, disposed here so a later long press can create a fresh one.
-			m_flashTimer.Dispose();
-			m_flashTimer = null;
 		}
         
  
@@ -271,6 +277,14 @@ namespace MercuryApp
 		/// </summary>
 		private void FlashButton(Button button)
 		{
+			// A flash still showing is ended first, so its button gets its own colour back and its
+			// timer is released before this one replaces it.
+			if (m_flashTimer != null)
+			{
+				m_flashTimer.Dispose();
+				m_flashButton.BackgroundColor = m_buttonBackgroundColour;
+			}
+			m_flashButton = button;
 			m_buttonBackgroundColour = button.BackgroundColor;
 			button.BackgroundColor = Color.Lime;
 			// Period Infinite makes the timer fire once after 300 ms.

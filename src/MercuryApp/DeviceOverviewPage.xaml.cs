@@ -45,11 +45,14 @@ namespace MercuryApp
 
         public void Dispose()
         {
-            // Only reads the discovered device list; the timer is neither stopped nor released
-            // here.
+            // Reads the discovered device list, then stops and releases the timer and the mutex.
             List<MraDevice> discoveredDevices = null;
 
             discoveredDevices = DiscoveryClient.GetInstance().GetDiscoveredDevices();
+
+            m_checkDeviceListTimer.Stop();
+            m_checkDeviceListTimer.Dispose();
+            m_tapHandlerMutex.Dispose();
         }
 
         private void OnRefreshTimerExpired(Object sender, EventArgs e)

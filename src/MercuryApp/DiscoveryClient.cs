@@ -83,11 +83,17 @@ namespace MercuryApp
             UdpClient u = ((UdpState)(ar.AsyncState)).udpClient;
 
             IPEndPoint e = new IPEndPoint(IPAddress.Any, 0);
-            Byte[] receiveBytes = u.EndReceive(ar, ref e);
+            try
+            {
+                Byte[] receiveBytes = u.EndReceive(ar, ref e);
 
-            me.HandleData(e, receiveBytes);
+                me.HandleData(e, receiveBytes);
+            }
+            catch (SocketException)
+            {
+            }
             // Only one receive is outstanding at a time; it is started again after each datagram
-            // is handled, or no further replies would be read.
+            // is handled, or after a receive that failed, or no further replies would be read.
             me.StartListening();
         }
 

@@ -62,8 +62,8 @@ namespace MercuryApp
 		}
 
         /// <summary>
-        /// Appends to the layout without clearing it first, so each further OnAppearing adds
-        /// another set of frames below the existing ones.
+        /// Adds a frame only for a circuit that has none yet, so a further OnAppearing keeps the
+        /// frames already shown and their sliders stay the ones refreshed.
         /// </summary>
         private void CreateSliders()
         {
@@ -75,7 +75,7 @@ namespace MercuryApp
                 // argument.
                 for (byte circuit = 1; circuit <= numCircuits; circuit++)
                 {
-                    Frame sliderFrame = CreateSliderFrame(circuit);
+                    Frame sliderFrame = m_circuitInfo[circuit - 1].CircuitSlider == null ? CreateSliderFrame(circuit) : null;
 
                     if (sliderFrame != null)
                     {
@@ -87,7 +87,7 @@ namespace MercuryApp
 
         /// <summary>
         /// Returns null when the zone has no such circuit; that slot in m_circuitInfo then keeps
-        /// null controls, which the later loops dereference.
+        /// null controls, which the later loops skip.
         /// </summary>
         private Frame CreateSliderFrame(byte channel)
         {
@@ -188,7 +188,8 @@ namespace MercuryApp
                     byte circuitChannel = channel;
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        m_circuitInfo[circuitChannel - 1].CircuitSlider.Value = GetLightingLevel(circuitChannel);
+                        if (m_circuitInfo[circuitChannel - 1].CircuitSlider != null)
+                            m_circuitInfo[circuitChannel - 1].CircuitSlider.Value = GetLightingLevel(circuitChannel);
                     });
                 }
             }
@@ -253,7 +254,8 @@ namespace MercuryApp
                     byte circuitChannel = channel;
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        m_circuitInfo[circuitChannel - 1].CircuitSlider.Value = 0;
+                        if (m_circuitInfo[circuitChannel - 1].CircuitSlider != null)
+                            m_circuitInfo[circuitChannel - 1].CircuitSlider.Value = 0;
                     });
 
                     // Sends 0 directly as well, since the slider update is queued and would only

@@ -47,6 +47,20 @@ namespace MercuryApp
             m_checkZoneListTimer.Start();
         }
 
+        protected override void OnAppearing()
+        {
+            m_checkZoneListTimer.Start();
+        }
+
+        /// <summary>
+        /// The timer stops while the page is hidden or has been left, so a page no longer shown
+        /// does not take the change flag from the one on screen; OnAppearing starts it again.
+        /// </summary>
+        protected override void OnDisappearing()
+        {
+            m_checkZoneListTimer.Stop();
+        }
+
         // Periodically check to see if there are any new lighting zones, or any changes in the data
         // in any existing lighting zones and if so refresh the zone list
         private void OnCheckTimerExpired(object sender, System.EventArgs e)

@@ -254,6 +254,7 @@ namespace MercuryApp
                 m_mraDevice = mraDevice;
                 m_queue = new Queue<MraRequestResponse>();
                 m_outgoingMessageQueueRequiredResponseMsgType = 0;
+                m_replyTimer = new System.Threading.Timer(HandleReplyTimeout, null, Timeout.Infinite, Timeout.Infinite);
             }
 
             public void QueueMessage(ushort msgType, ushort data, byte[] payload,
@@ -322,6 +323,15 @@ namespace MercuryApp
                 m_mraDevice.Unlock();
             }
 
+            private void HandleReplyTimeout(object state)
+            {
+                // An awaited reply that has not come in time, such as one lost with the
+                // connection, releases the queue as the reply would, so later messages still go.
+                m_mraDevice.Lock();
+                HandleResponseFromMRA(m_outgoingMessageQueueRequiredResponseMsgType);
+                m_mraDevice.Unlock();
+            }
+
             private void SendNextQueuedMessage()
             {
                 // Lock and Unlock use a Mutex, which the owning thread may re-enter, so this
@@ -340,6 +350,7 @@ namespace MercuryApp
                         // The awaited type is set only after Send returns; if Send throws, it
                         // stays zero and the next QueueMessage call tries the next item.
                         m_outgoingMessageQueueRequiredResponseMsgType = requestResponse.RequiredResponse;
+                        m_replyTimer.Change(ReplyTimeoutMs, Timeout.Infinite);
                     }
                     catch (Exception)
                     { }
@@ -353,8 +364,8 @@ namespace MercuryApp
                 // have been superseded by this later one.
 
                 MraRequestResponse requestResponse = m_queue.Last();
-                // Only the newest volume, bass, treble or balance command of a type is kept;
-                // earlier queued ones of the same type are dropped, for any room, so that slider
+                // Only the newest volume, bass, treble or balance command of a type for a room is
+                // kept; earlier queued ones of the same type and room are dropped, so that slider
                 // drags do not build a backlog.
                 switch (requestResponse.RequestMsgType)
                 {
@@ -380,9 +391,11 @@ namespace MercuryApp
                 Queue<MraRequestResponse> newQueue = new Queue<MraRequestResponse>();
                 foreach (var item in m_queue)
                 {
-                    // The filter is by message type only, so a pending volume change for room 1 is
-                    // also dropped when a volume change for room 2 is queued.
-                    if (item.RequestMsgType != mraRequestResponse.RequestMsgType)
+                    // The filter is by message type and by the header's data word (bytes 6-7),
+                    // which holds the room, so a pending volume change for room 1 is kept when a
+                    // volume change for room 2 is queued.
+                    if (item.RequestMsgType != mraRequestResponse.RequestMsgType
+                        || BitConverter.ToUInt16(item.RequestMsg, 6) != BitConverter.ToUInt16(mraRequestResponse.RequestMsg, 6))
                         newQueue.Enqueue(item);
                 }
                 // The new item was already in m_queue and the filter removed it, so it is put back
@@ -401,6 +414,9 @@ namespace MercuryApp
 
             private Queue<MraRequestResponse> m_queue;
             private ushort m_outgoingMessageQueueRequiredResponseMsgType;
+            private System.Threading.Timer m_replyTimer;
+            // How long a sent message waits for its reply before the next one goes.
+            private const int ReplyTimeoutMs = 1000;
             private MraDevice m_mraDevice;
         }
 
@@ -1699,7 +1715,7 @@ namespace MercuryApp
                     payloadIdx += 32;
 
                     // Extract unique id
-                    UInt32 uniqueId = BitConverter.ToUInt16(payload, payloadIdx);
+                    UInt32 uniqueId = BitConverter.ToUInt32(payload, payloadIdx);
                     payloadIdx += 4;
 
                     // Extract zone number
@@ -1744,7 +1760,7 @@ namespace MercuryApp
                     payloadIdx += 32;
                     
                     // Extract unique id
-                    UInt32 uniqueId = BitConverter.ToUInt16(payload, payloadIdx);
+                    UInt32 uniqueId = BitConverter.ToUInt32(payload, payloadIdx);
                     payloadIdx += 4;
 
                     // Extract channel number
@@ -2503,14 +2519,14 @@ namespace MercuryApp
                             foreach (DictionaryEntry de in m_hashtable)
                             {
                                 LightingZone lightingZone = de.Value as LightingZone;
-                                var numCircuitsForZone = lightingZone.GetNumLightingCircuits();
-                                // Circuits are fetched by keys 1..count, so a zone whose circuit
-                                // numbers have gaps leaves null entries and misses higher-numbered
-                                // circuits.
-                                for (byte circuitIdx = 1; circuitIdx <= numCircuitsForZone; circuitIdx++)
+                                // Every circuit number is looked up, so a zone whose circuit
+                                // numbers have gaps, such as 3 and 5, gives all its circuits and
+                                // no null entries.
+                                for (int circuitIdx = 0; circuitIdx <= byte.MaxValue; circuitIdx++)
                                 {
-                                    if(i < numCircuits)
-                                        lightingCircuits[i++] = lightingZone.GetLightingCircuit(circuitIdx);
+                                    LightingCircuit lightingCircuit = lightingZone.GetLightingCircuit((byte)circuitIdx);
+                                    if(i < numCircuits && lightingCircuit != null)
+                                        lightingCircuits[i++] = lightingCircuit;
                                 }
                             }
                         }

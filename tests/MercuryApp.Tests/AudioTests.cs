@@ -217,6 +217,16 @@ namespace MercuryApp.Tests
                 Assert.Equal(Color.Lime, preset2.BackgroundColor);
             });
             Ui.WaitFor(() => device.State.Presets.ContainsKey(2) && preset2.BackgroundColor != Color.Lime, "a long press stores the station and flashes");
+            MR.Gestures.Button preset3 = Ui.Run(() => Ui.Find<MR.Gestures.Button>(radio, b => b.Text == "3"));
+            Color presetColour = Ui.Run(() => preset2.BackgroundColor);
+            Ui.Run(() =>
+            {
+                preset2.RaiseLongPressed(new MR.Gestures.LongPressEventArgs());
+                preset3.RaiseLongPressed(new MR.Gestures.LongPressEventArgs());
+            });
+            Ui.WaitFor(() => device.State.Presets.ContainsKey(3), "a second long press stores its station");
+            System.Threading.Thread.Sleep(600);
+            Assert.Equal(new[] { presetColour, presetColour }, Ui.Run(() => new[] { preset2.BackgroundColor, preset3.BackgroundColor }));
             Ui.Run(() => Ui.Click(radio, "Prev"));
             Ui.WaitFor(() => text("DabId") == "Radio One", "previous station");
             Ui.Run(() => preset2.RaiseTapped(new MR.Gestures.TapEventArgs(new[] { new Point(5, 5) }, new Rectangle(0, 0, 40, 40))));

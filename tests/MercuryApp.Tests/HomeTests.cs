@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xamarin.Forms;
 using Xunit;
@@ -34,6 +37,37 @@ namespace MercuryApp.Tests
             Ui.SendDiscoveryReply("127.0.0.1", AppFixture.Device.State.Mac);
             Thread.Sleep(1500);
             Assert.Equal(1, Ui.Run(() => RowCount("Main House")));
+        }
+
+        /// <summary>
+        /// Reads one request's header from the app and returns its message type.
+        /// </summary>
+        private static int ReadRequestType(TcpClient link)
+        {
+            byte[] header = new byte[8];
+            link.ReceiveTimeout = 5000;
+            link.GetStream().ReadExactly(header);
+            return BitConverter.ToUInt16(header, 2);
+        }
+
+        [Fact]
+        public void ADeviceThatDropsTheLinkBeforeReplyingStillGetsTheNextRequest()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.30"), 4001);
+            listener.Start();
+            MraDevice device = new MraDevice(IPAddress.Parse("127.0.0.30"));
+            device.GetDeviceDescription();
+            using (TcpClient link = listener.AcceptTcpClient())
+            {
+                Assert.Equal(0x0084, ReadRequestType(link));
+            }
+            using (TcpClient link = listener.AcceptTcpClient())
+            {
+                device.GetDeviceDescription();
+                Assert.Equal(0x0084, ReadRequestType(link));
+            }
+            device.Dispose();
+            listener.Stop();
         }
 
         [Fact]

@@ -86,6 +86,11 @@ namespace MercuryApp.Tests
         public void AddZoneCreatesItsCircuitsAndRejectsBadEntries()
         {
             MraController device = Ui.DiscoverDevice(21, state => { });
+            // Lists opened and left before must not take the shown list's updates.
+            for (int i = 0; i < 4; i++)
+            {
+                OpenZoneList(device);
+            }
             LightingZoneListPage page = OpenZoneList(device);
             Ui.Run(() => Ui.Click(page, "Add Zone"));
             Ui.WaitFor(() => Ui.Current is LightingManualAddZonePage, "Add Zone opens its page");
@@ -152,7 +157,8 @@ namespace MercuryApp.Tests
         [Fact]
         public void AutoDiscoveryRejectedKeepsTheZonesAndAcceptedReplacesThem()
         {
-            MraController device = Ui.DiscoverDevice(23, state => { });
+            // Zone 3's one circuit is number 3: circuit numbers need not run from 1.
+            MraController device = Ui.DiscoverDevice(23, state => state.Bus[3].Circuit = 3);
             LightingZoneListPage page = OpenZoneList(device);
             Ui.WaitFor(() => HasZones(page, "Hall: 2 Circuits", "Patio: 1 Circuits"), "the saved zones show");
 
@@ -254,6 +260,12 @@ namespace MercuryApp.Tests
             });
             Ui.WaitFor(() => device.State.Circuits.Any(c => c.Zone == 1 && c.Circuit == 1 && c.Name == "Main Light"), "the circuit is saved with its new name");
             Ui.WaitFor(() => Ui.Find<Label>(page, l => l.Text == "Main Light") != null, "the circuit shows its new name");
+
+            Ui.Run(() => Ui.Navigation.PushAsync(new ContentPage()));
+            Ui.WaitFor(() => Ui.Current != page, "a page covers the settings");
+            Ui.Run(() => Ui.Navigation.PopAsync());
+            Ui.WaitFor(() => Ui.Current == page, "the settings show again");
+            Assert.Equal(16, Ui.Run(() => sliders().Length));
 
             Ui.Run(() => Ui.Click(page, "All Off"));
             Ui.WaitFor(() => Enumerable.Range(1, 16).All(c => Level(device, 1, c) == 0), "All Off sends 0 for each circuit");
