@@ -76,7 +76,7 @@ namespace MercuryApp
 		{
 			// A zero trackLenMs gives NaN or infinity here instead of an exception, because the
 			// division is done in float.
-			float trackPos = (float)trackCurrentPosMs / (float)trackLenMs;
+			float trackPos = (float)trackCurrentPosMs / trackLenMs;
 			// The setters may be called from a background thread, so UI updates are marshalled
 			// onto the main thread.
 			Device.BeginInvokeOnMainThread(() => 

@@ -32,11 +32,11 @@ namespace MercuryApp
             // same value straight back to the device for this room.
             MraDevice.AudioControl.RoomInfo roomInfo = m_mraDevice.Audio.GetRoomInfo(m_room);
             // Slider Maximum is 255 in the XAML, so every stored byte fits the slider range.
-            volumeSlider.Value = (double)roomInfo.Volume;
-            balanceSlider.Value = (double)roomInfo.Balance;
-            trebleSlider.Value = (double)roomInfo.Treble;
-            bassSlider.Value = (double)roomInfo.Bass;
-            inputGainSlider.Value = (double)roomInfo.InputGain;
+            volumeSlider.Value = roomInfo.Volume;
+            balanceSlider.Value = roomInfo.Balance;
+            trebleSlider.Value = roomInfo.Treble;
+            bassSlider.Value = roomInfo.Bass;
+            inputGainSlider.Value = roomInfo.InputGain;
         }
 
         //************************************* Trigger Handlers ********************************

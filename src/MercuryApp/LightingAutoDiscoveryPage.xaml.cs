@@ -56,7 +56,7 @@ namespace MercuryApp
             {
                 // Converts a 0 to 100 percentage to the 0 to 1 range the ProgressBar expects; 50
                 // gives 0.5.
-                float progressPercentFloat = (float)progressPercent / (float)100.0;
+                float progressPercentFloat = progressPercent / 100f;
                 DiscoveryProgress.Progress = progressPercentFloat;
 
                 ZonesFound.Text = Utility.PluraliseNumString("Found " + numDiscoveredZones.ToString() + " Zone{0}", numDiscoveredZones);

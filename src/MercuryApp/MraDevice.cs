@@ -13,7 +13,7 @@ namespace MercuryApp
     public class MraDevice : TcpClientConnection
     {
         public MraDevice(IPAddress deviceIPAddress)
-            : base(new IPEndPoint(deviceIPAddress, (int)MraTcpPort), 20, 0)
+            : base(new IPEndPoint(deviceIPAddress, MraTcpPort), 20, 0)
         {
             UseNagleAlgorithm(false);
             m_mutex = new Mutex();
@@ -750,7 +750,7 @@ namespace MercuryApp
                     // Ignore this command if trying to set volume close to current value; this is to avoid
                     // repeated commands being sent to device when slising up and down slider
 
-                    if (volume < (int)info.Volume - 1 || volume > (int)info.Volume + 1)
+                    if (volume < info.Volume - 1 || volume > info.Volume + 1)
                     {
                         // A move while the room is muted or powered down is neither stored nor sent,
                         // so the slider that MuteVolumePowerControl re-sends on unmute or power-up
@@ -779,7 +779,7 @@ namespace MercuryApp
                     // Ignore this command if trying to set treble close to current value; this is to avoid
                     // repeated commands being sent to device when slising up and down slider
 
-                    if (treble < (int)info.Treble - 1 || treble > (int)info.Treble + 1)
+                    if (treble < info.Treble - 1 || treble > info.Treble + 1)
                     {
                         info.Treble = treble;
                         m_mraDevice.Audio.SetRoomInfo(room, info);
@@ -802,7 +802,7 @@ namespace MercuryApp
                     // Ignore this command if trying to set bass close to current value; this is to avoid
                     // repeated commands being sent to device when slising up and down slider
 
-                    if (bass < (int)info.Bass - 1 || bass > (int)info.Bass + 1)
+                    if (bass < info.Bass - 1 || bass > info.Bass + 1)
                     {
                         info.Bass = bass;
                         m_mraDevice.Audio.SetRoomInfo(room, info);
@@ -825,7 +825,7 @@ namespace MercuryApp
                     // Ignore this command if trying to set balance close to current value; this is to avoid
                     // repeated commands being sent to device when slising up and down slider
 
-                    if (balance < (int)info.Balance - 1 || balance > (int)info.Balance + 1)
+                    if (balance < info.Balance - 1 || balance > info.Balance + 1)
                     {
                         info.Balance = balance;
                         m_mraDevice.Audio.SetRoomInfo(room, info);
@@ -848,7 +848,7 @@ namespace MercuryApp
                     // Ignore this command if trying to set input gain close to current value; this is to avoid
                     // repeated commands being sent to device when slising up and down slider
 
-                    if (inputGain < (int)info.InputGain - 1 || inputGain > (int)info.InputGain + 1)
+                    if (inputGain < info.InputGain - 1 || inputGain > info.InputGain + 1)
                     {
                         info.InputGain = inputGain;
                         m_mraDevice.Audio.SetRoomInfo(room, info);
@@ -1082,7 +1082,7 @@ namespace MercuryApp
             // represents chip hard-coded value in range [0, BUI_AMPTONE_MAX_SETTING-BUI_AMPTONE_MIN_SETTING]
             private byte ConvertToneToU8Range(byte toneVal)
             {
-                int intToneVal = (int)toneVal;
+                int intToneVal = toneVal;
                 // Bit 3 set marks a negative value; XOR 7 minus 1 turns it into the range the
                 // scale below expects before mapping 0–14 onto 0–255, e.g. 7 gives 7*255/14 = 127.
                 if ((intToneVal & 8) != 0)
@@ -1104,19 +1104,19 @@ namespace MercuryApp
                 {
                     // 4 room entries of 6 bytes each 
                     int pos = 0;
-                    for (byte room = 1; room <= (byte)MaxAudioInputs && pos < payload.Length; room++)
+                    for (byte room = 1; room <= MaxAudioInputs && pos < payload.Length; room++)
                     {
                         RoomInfo info = GetRoomInfo(room);
                         // The device sends 0-based input channels and the app stores them 1-based.
                         info.CurrentAudioInputChannel = (byte)(payload[pos++] + 1);
-                        info.InputGain = (byte)(payload[pos++]);
+                        info.InputGain = payload[pos++];
                         // The device value is attenuation from 0 to 47; it is inverted and scaled,
                         // e.g. 0 gives 255 and 47 gives 0.
                         int vol = ((47 - payload[pos++]) * 255) / 47;
                         info.Volume = (byte)vol;
                         info.Bass = ConvertToneToU8Range(payload[pos++]);
                         info.Treble = ConvertToneToU8Range(payload[pos++]);
-                        info.Balance = (byte)payload[pos++];
+                        info.Balance = payload[pos++];
                         SetRoomInfo(room, info);
                     }
                 }

@@ -99,7 +99,7 @@ namespace ValnoZa.Communication
                 }
                 catch (Exception e)
                 {
-                    General.Logger.GetInstance().Error("Exception: AsyncSocket.Close(): " + e.ToString(), new object[0]);
+                    Logger.GetInstance().Error("Exception: AsyncSocket.Close(): " + e.ToString());
                     // Shutdown throws on a connection that was already dropped; the socket is
                     // closed and released all the same.
                     m_socket.Close();

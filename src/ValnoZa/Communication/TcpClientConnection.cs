@@ -70,7 +70,7 @@ namespace ValnoZa.Communication
       // A timeout of 0 or less means no idle timer. The start and stop helpers then do nothing.
       if(m_timeout > 0)
       {
-        m_idleTimer = new Timer((double)m_timeout);
+        m_idleTimer = new Timer(m_timeout);
         m_idleTimer.Elapsed += new ElapsedEventHandler(IdleTimerExpired);
       }
 
