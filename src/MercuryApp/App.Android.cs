@@ -15,7 +15,7 @@ namespace MercuryApp
 		{
 
 			// Initialise global DiscoveryClient - so it can start listening right from app start
-			var discoveryClient = DiscoveryClient.GetInstance ();
+			DiscoveryClient.GetInstance ();
 
 			// The root page of your application
 			MainPage = new App.HomePage ();

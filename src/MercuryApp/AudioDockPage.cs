@@ -93,12 +93,10 @@ namespace MercuryApp
 
 		String MsTimeToStr(int timeMs)
 		{
-			String timeStr = String.Empty;
 			int secs = timeMs / 1000;
 			// Minutes are not wrapped into hours: a 75-minute track shows as 75:00, and 125000 ms
 			// gives 02:05.
-			timeStr = String.Format("{0:D2}:{1:D2}", secs/60, secs%60);
-			return timeStr;
+			return String.Format("{0:D2}:{1:D2}", secs/60, secs%60);
 		}
 
 		void OnPrevTrackTapped(object sender, object tapHandlerArgs) {

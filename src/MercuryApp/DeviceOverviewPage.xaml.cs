@@ -45,11 +45,6 @@ namespace MercuryApp
 
         public void Dispose()
         {
-            // Reads the discovered device list, then stops and releases the timer and the mutex.
-            List<MraDevice> discoveredDevices = null;
-
-            discoveredDevices = DiscoveryClient.GetInstance().GetDiscoveredDevices();
-
             m_checkDeviceListTimer.Stop();
             m_checkDeviceListTimer.Dispose();
             m_tapHandlerMutex.Dispose();
@@ -126,8 +121,7 @@ namespace MercuryApp
         /// </summary>
         private View CreateDeviceListView()
         {
-            List<MraDevice> discoveredDevices = null;
-            discoveredDevices = DiscoveryClient.GetInstance().GetDiscoveredDevices();
+            List<MraDevice> discoveredDevices = DiscoveryClient.GetInstance().GetDiscoveredDevices();
             // An empty list gives an empty layout rather than an error.
             int numberOfDevices = discoveredDevices.Count;
             StackLayout verticalStackLayout = new StackLayout()
