@@ -1711,7 +1711,7 @@ namespace MercuryApp
                     // Extract zone name
                     byte[] name = new byte[32];
                     Buffer.BlockCopy(payload, payloadIdx, name, 0, 32);
-                    var areaName = MraDevice.ConvertZeroPaddedByteArrayToString(name);
+                    var zoneName = MraDevice.ConvertZeroPaddedByteArrayToString(name);
                     payloadIdx += 32;
 
                     // Extract unique id
@@ -1724,8 +1724,7 @@ namespace MercuryApp
                     // Extract area number
                     byte area = payload[payloadIdx++];
 
-                    // The name read above is passed to SetLightingZone as the zone name.
-                    LightingZones.SetLightingZone(m_mraDevice, areaName, uniqueId, area, zoneNumber);
+                    LightingZones.SetLightingZone(m_mraDevice, zoneName, uniqueId, area, zoneNumber);
 
                     DiscoveryClient.GetInstance().SetDiscoveredDevicesHaveChanged();
                 }
@@ -2273,10 +2272,10 @@ namespace MercuryApp
                     byte lightLevel = 0;
                     lock (m_lockObject)
                     {
-                        LightingScene mra = GetLightingScene(scene);
-                        if (mra != null)
+                        LightingScene lightingScene = GetLightingScene(scene);
+                        if (lightingScene != null)
                         {
-                            lightLevel = mra.GetLightLevel(channel);
+                            lightLevel = lightingScene.GetLightLevel(channel);
                         }
                     }
                     return lightLevel;
@@ -2292,10 +2291,10 @@ namespace MercuryApp
                             circuit.LightLevel = lightLevel;
                         }
 
-                        LightingScene mra = GetLightingScene(scene);
-                        if (mra != null)
+                        LightingScene lightingScene = GetLightingScene(scene);
+                        if (lightingScene != null)
                         {
-                            mra.SetLightLevel(channel, lightLevel);
+                            lightingScene.SetLightLevel(channel, lightLevel);
                         }
                     }
                 }
@@ -2305,15 +2304,15 @@ namespace MercuryApp
                     // Scenes are numbered 1..MaxLightingScenes; 0, which is also the starting
                     // current scene, returns null.
                     int index = scene - 1;
-                    LightingScene mra = null;
+                    LightingScene lightingScene = null;
                     lock (m_lockObject)
                     {
                         if (index >= 0 && index < MaxLightingScenes)
                         {
-                            mra = m_lightingScenes[index];
+                            lightingScene = m_lightingScenes[index];
                         }
                     }
-                    return mra;
+                    return lightingScene;
                 }
 
                 public LightingScene GetCurrentLightingScene()
