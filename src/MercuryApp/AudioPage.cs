@@ -91,7 +91,7 @@ namespace MercuryApp
             m_instance = this;
 
             //Create image holders
-            this.m_sourceIcons = new Image[this.m_mraDevice.AudioNumRooms, 4];
+            this.m_sourceIcons = new Image[this.m_mraDevice.AudioNumRooms, MraDevice.MaxAudioInputs];
 
             // Adds 20 units of top padding on iOS only, and none on Android or Windows Phone.
             this.Padding = new Thickness(0, Device.OnPlatform(20, 0, 0), 0, 0);
@@ -133,7 +133,7 @@ namespace MercuryApp
         {
             // There are always four slots, matching the four room panels in the XAML, whatever the
             // device's room count. Slot n - 1 serves room n.
-            this.m_roomGuiInfo = new RoomGuiInfo[4];
+            this.m_roomGuiInfo = new RoomGuiInfo[MraDevice.AudioMaxRooms];
 
             this.m_roomGuiInfo[0] = new RoomGuiInfo();
             this.m_roomGuiInfo[0].RoomFrame = this.Room1Frame;
@@ -373,7 +373,7 @@ namespace MercuryApp
         {
             Image muteImg = null;
             // Rooms outside 1 to 4 have no GUI slot, so null is returned.
-            if (room >= 1 && room <= 4)
+            if (room >= 1 && room <= MraDevice.AudioMaxRooms)
             {
                 muteImg = m_roomGuiInfo[room - 1].MuteVolumePowerControl.MuteImage;
             }
@@ -383,7 +383,7 @@ namespace MercuryApp
         private Slider GetVolumeSlider(byte room)
         {
             Slider volSlider = null;
-            if (room >= 1 && room <= 4)
+            if (room >= 1 && room <= MraDevice.AudioMaxRooms)
             {
                 volSlider = m_roomGuiInfo[room - 1].MuteVolumePowerControl.VolumeSlider;
             }
@@ -393,7 +393,7 @@ namespace MercuryApp
         private Image GetPowerImage(byte room)
         {
             Image powerImg = null;
-            if (room >= 1 && room <= 4)
+            if (room >= 1 && room <= MraDevice.AudioMaxRooms)
             {
                 powerImg = m_roomGuiInfo[room - 1].MuteVolumePowerControl.PowerImage;
             }
@@ -703,7 +703,7 @@ namespace MercuryApp
         private void RefreshRoom(byte room)
         {
             // Rooms beyond the four GUI slots are skipped.
-            if (room >= 1 && room <= 4)
+            if (room >= 1 && room <= MraDevice.AudioMaxRooms)
             {
                 RoomGuiInfo roomGuiInfo = this.m_roomGuiInfo[room - 1];
 

@@ -82,8 +82,8 @@ namespace MercuryApp
             // Create a demo device for simulation
             MraDevice basicMraDevice = new MraDevice(System.Net.IPAddress.Any);
             basicMraDevice.MraConfigSystemName = "Demo Device";
-            basicMraDevice.AudioNumInputs = 4;
-            basicMraDevice.AudioNumRooms = 4;
+            basicMraDevice.AudioNumInputs = MraDevice.MaxAudioInputs;
+            basicMraDevice.AudioNumRooms = MraDevice.AudioMaxRooms;
             basicMraDevice.MraConfigHasLighting = true;
 
             basicMraDevice.Audio.AudioSetSourceType(1, MraDevice.AudioControl.MraAudioSourceType.MraConfigSourceTypeRadio);

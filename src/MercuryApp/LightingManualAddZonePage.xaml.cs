@@ -54,15 +54,15 @@ namespace MercuryApp
                 {
                 }
 
-                if (zoneId < 1 || zoneId > 15)
+                if (zoneId < 1 || zoneId > MraDevice.LightingControl.MaxZonesPerDevice)
                 {
-                    DisplayAlert("Invalid Zone ID", "Please enter a zone ID\nbetween 1 and " + 15.ToString(), "OK", " ");
+                    DisplayAlert("Invalid Zone ID", "Please enter a zone ID\nbetween 1 and " + MraDevice.LightingControl.MaxZonesPerDevice.ToString(), "OK", " ");
                     return;
                 }
 
-                if (numCircuits < 1 || numCircuits > 16)
+                if (numCircuits < 1 || numCircuits > MraDevice.LightingControl.LightingZone.MaxCircuitsPerZone)
                 {
-                    DisplayAlert("Invalid Number of Circuits", "Please enter a value\nbetween 1 and " + 16.ToString(), "OK", " ");
+                    DisplayAlert("Invalid Number of Circuits", "Please enter a value\nbetween 1 and " + MraDevice.LightingControl.LightingZone.MaxCircuitsPerZone.ToString(), "OK", " ");
                     return;
                 }
 

@@ -42,7 +42,7 @@ namespace MercuryApp
 				// Sized for the sixteen bulbs on the page rather than for numCircuits, so
 				// NumCircuits can change later without reallocating. NumCircuits must stay at or
 				// below 16, or the range checks below let the index run past the array.
-				m_channelState = new ChannelState[16];
+				m_channelState = new ChannelState[MraDevice.LightingControl.LightingZone.MaxCircuitsPerZone];
 			}
 
 			/// <summary>
@@ -153,7 +153,7 @@ namespace MercuryApp
 
 				// This continues from where the first loop stopped, hiding every bulb above the
 				// zone's circuit count.
-				for (; circuit < 16; circuit++)
+				for (; circuit < MraDevice.LightingControl.LightingZone.MaxCircuitsPerZone; circuit++)
 				{
 					SetBulbVisible((byte)(circuit + 1), false);
 				}
@@ -234,7 +234,7 @@ namespace MercuryApp
 					{
 						lampState = LampStateInfo.LampState.Off;
 					}
-					else if (dimLevel == 99)
+					else if (dimLevel == MraDevice.LightingControl.MaxLightLevel)
 					{
 						lampState = LampStateInfo.LampState.On;
 					}
@@ -269,7 +269,7 @@ namespace MercuryApp
 					// example, 99 gives 100%, 50 gives 50% (5000 / 99 = 50.5, truncated) and 1
 					// gives 1%. The label is rewritten on every update, so it follows a move
 					// between two dimmed levels, which leaves the icon as it is.
-					var percent = dimLevel * 100 / 99;
+					var percent = dimLevel * 100 / MraDevice.LightingControl.MaxLightLevel;
 					string labelText = percent + "%";
 					SetBulbLabel(channel, labelText);
 				}

@@ -116,8 +116,8 @@ namespace MercuryApp
                 var slider = new Xamarin.Forms.Slider
                 {
                     HorizontalOptions = LayoutOptions.FillAndExpand,
-                    Minimum = 0,
-                    Maximum = 99
+                    Minimum = MraDevice.LightingControl.MinLightLevel,
+                    Maximum = MraDevice.LightingControl.MaxLightLevel
                 };
                 // Fires for programmatic changes too, so setting Value in
                 // ShowCurrentLightingLevels or All Off also sends a level to the MRA.
@@ -283,7 +283,7 @@ namespace MercuryApp
             {
                 if (slider.Value == 0)
                 {
-                    slider.Value = 99;
+                    slider.Value = MraDevice.LightingControl.MaxLightLevel;
                 }
                 else
                 {
