@@ -529,10 +529,10 @@ namespace MercuryApp
             {
                 // This is a value type, so each lambda captures its own copy and each icon reports
                 // its own room and channel when tapped.
-                RoomSourceSelectTapHandlerArgs arg = new RoomSourceSelectTapHandlerArgs();
+                RoomSourceSelectTapHandlerArgs arg = new RoomSourceSelectTapHandlerArgs
                 {
-                    arg.room = roomInfo.RoomNumber;
-                    arg.audioInputChannel = audioInputChannel;
+                    room = roomInfo.RoomNumber,
+                    audioInputChannel = audioInputChannel
                 };
 
                 // The current source is drawn with the selected image and all others with the
